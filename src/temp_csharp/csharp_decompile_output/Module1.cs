@@ -1,0 +1,1678 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Data.SqlClient;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security;
+using System.Threading;
+using b;
+
+internal partial class Module1
+{
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+    // ==================== External functions ====================
+
+    [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
+    [SuppressUnmanagedCodeSecurity]
+    [SecurityCritical]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    public static extern unsafe void* DecodePointer(void* _Ptr);
+
+    [DllImport("KERNEL32.dll", EntryPoint = "EncodePointer")]
+    [SecurityCritical]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* EncodePointer(void* _Ptr);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void* @new(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void fg(void* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void delete(void* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fh(v* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern unsafe bool fi(v* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe v* fj(v* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe v* fk(v* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe v* fl(v* p0, w* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe ISystemSettings* fm(K_Settings* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_Settings* KGetSettings();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe IVersionManager* fn(K_Settings* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern unsafe bool fo(K_List* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe q* fp(q* p0, char* p1, q* p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe q* fq(q* p0, q* p1, char* p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fr(K_LStringW* p0, q* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe IErrorHandler* KGetActiveErrorHandler();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int MessageBoxW(HWND__* p0, char* p1, char* p2, uint p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* MakeString(K_LStringW* p0, int p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe char* fs(q* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int ft(q* p0, char* p1, char* p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fr(K_LStringW* p0, char* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_Resource* KGetResource();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fu(K_Resource* p0, K_LStringW* p1, K_LStringW* p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern int __CxxQueryExceptionSize();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int __CxxDetectRethrow(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fr(K_LStringW* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fv(K_LStringW* p0, K_LStringW* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void fw(K_LStringW* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void fx(q* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe K_LStringW* fr(K_LStringW* p0, K_LStringW* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe char* fy(q* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void* _getFiberPtrId();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void _cexit();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void Sleep(uint p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void abort();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void __security_init_cookie();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void terminate();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+
+    // ==================== Methods ====================
+
+    internal static unsafe ISqlBulkImExport* AssignSqlBulkImExport(ISqlBulkImExport* t, ISqlBulkImExport* A_0)
+    {
+        return t;
+    }
+
+    internal static unsafe ISqlBulkImExport* KGetSqlBulkImExport()
+    {
+        if (gpkSqlBulkImExport == null)
+        {
+            // allocate K_SqlBulkImExportCtrl
+            K_SqlBulkImExportCtrl* t = (K_SqlBulkImExportCtrl*)@new(4u);
+            K_SqlBulkImExportCtrl* result;
+            bool flag = false;
+
+            try
+            {
+                if (t != null)
+                {
+                    result = cu(t);
+                }
+                else
+                {
+                    result = null;
+                }
+                flag = true;
+            }
+            finally
+            {
+                if (!flag)
+                {
+                    delete((void*)t, 4u);
+                }
+            }
+
+            gpkSqlBulkImExport = (ISqlBulkImExport*)result;
+        }
+
+        return gpkSqlBulkImExport;
+    }
+
+    internal static unsafe string[] GetTableNames(
+        K_SqlBulkImExportCtrl* t,
+        string ConnectionString,
+        Regex[] patterns,
+        [MarshalAs(UnmanagedType.U1)] bool includeOwner)
+    {
+        var tables = new List<string>();
+
+        SqlConnection c_conn = new SqlConnection(ConnectionString);
+        c_conn.Open();
+
+        SqlCommand c_command = c_conn.CreateCommand();
+        c_command.CommandText = "exec sp_help";
+        c_command.CommandTimeout = 1000;
+        SqlDataReader dr = c_command.ExecuteReader();
+
+        if (dr.Read())
+        {
+            do
+            {
+                if (dr.GetString(2) == "user table")
+                {
+                    string text = dr.GetString(0);
+                    if (includeOwner)
+                    {
+                        text = dr.GetString(1) + "." + dr.GetString(0);
+                    }
+
+                    if (MatchesPattern(t, text, patterns))
+                    {
+                        tables.Add(text);
+                    }
+                }
+            } while (dr.Read());
+        }
+
+        dr.Close();
+        c_conn.Close();
+
+        // sort
+        tables.Sort();
+
+        return tables.ToArray();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool MatchesPattern(K_SqlBulkImExportCtrl* t, string tablename, Regex[] patterns)
+    {
+        for (int i = 0; i < patterns.Length; i++)
+        {
+            string s = patterns[i].ToString();
+            s = Regex.Unescape(s);
+            Regex regex = new Regex("^" + s);
+
+            Match m = regex.Match(tablename);
+            if (m.Success)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    private static string QuoteTableName(string psTableName)
+    {
+        return psTableName.Replace("]", "]]");
+    }
+
+    private static void SetIntervallParameter(SqlCommand readCommand, string psIntervallID)
+    {
+        if (readCommand.Parameters.Contains("@IntervallID"))
+        {
+            readCommand.Parameters.RemoveAt("@IntervallID");
+        }
+        readCommand.Parameters.AddWithValue("@IntervallID", psIntervallID);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildFilteredSelect(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        K_String_List* psHerstellerIDs,
+        K_String_List* psProfilgruppenIDs,
+        K_String_List* psBeschichterIDs)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        psTableName = psTableName.ToUpper();
+        string sPrefix = psTableName.Length >= 4 ? psTableName.Substring(0, 4) : psTableName;
+        if ("KST_" == sPrefix)
+        {
+            if (psTableName == "KST_HERSTELLER")
+            {
+                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_AUSFPALTECH")
+            {
+                sWhereArg = dj(t, "PALTECH_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_PREISGRUPPEN")
+            {
+                sWhereArg = dj(t, "PRG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_PROFILGRUPPEN")
+            {
+                sWhereArg = dj(t, "PG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_AUSFGRUPPEN")
+            {
+                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_AUSFUEHRUNGTAB")
+            {
+                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_BESTELLNUMMER")
+            {
+                sWhereArg = dj(t, "BNR_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "KST_RABATTGRUPPEN")
+            {
+                sWhereArg = dk(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_TEXTDICHTFORMELN")
+            {
+                sWhereArg = dk(t, "TDF_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_TEXTEDICHTRAHMENFLG")
+            {
+                sWhereArg = dk(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_TEXTEECKVB")
+            {
+                sWhereArg = dk(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFILEALLG")
+            {
+                sWhereArg = dk(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFZULVW")
+            {
+                sWhereArg = dk(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFFORMELHP")
+            {
+                sWhereArg = dk(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VGLASVARALLG")
+            {
+                sWhereArg = dk(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VGLASTABALLG")
+            {
+                sWhereArg = dk(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTTABELLE")
+            {
+                sWhereArg = dk(t, "V01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZALLG")
+            {
+                sWhereArg = dk(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZBLDFALZMASS")
+            {
+                sWhereArg = dk(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZFLGFALZMASS")
+            {
+                sWhereArg = dk(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZAUSFALZ")
+            {
+                sWhereArg = dk(t, "FKA_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZSONSTIGES")
+            {
+                sWhereArg = dk(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTVARALLG")
+            {
+                sWhereArg = dk(t, "VSV_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTBESCHLAGALLG")
+            {
+                sWhereArg = dk(t, "VSB_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTBESCHLAGVARIANTEN")
+            {
+                sWhereArg = dk(t, "VBV_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTBESCHLAGRAHMEN")
+            {
+                sWhereArg = dk(t, "VSR_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VSTBESCHLAGZUORDNUNG")
+            {
+                sWhereArg = dk(t, "VSZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFFORMELGLAS")
+            {
+                sWhereArg = dk(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFFORMELDICHT")
+            {
+                sWhereArg = dk(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFAUSFUEHRUNGTAB")
+            {
+                sWhereArg = dk(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFAUSFUEHRUNGGRUPPENTAB")
+            {
+                sWhereArg = dk(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFPREISGRUPPEN")
+            {
+                sWhereArg = dk(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFVSTTAB")
+            {
+                sWhereArg = dk(t, "PR8_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFVSTAUFBAU")
+            {
+                sWhereArg = dk(t, "PR13_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFZUSATZPROF")
+            {
+                sWhereArg = dk(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFZEITEN")
+            {
+                sWhereArg = dk(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFPREISE")
+            {
+                sWhereArg = dk(t, "PRE_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FLUEGELVSTDIAGRAMM")
+            {
+                sWhereArg = dk(t, "FVD_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSZULPROF")
+            {
+                sWhereArg = dk(t, "Y12_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSDICHTRAHMEN")
+            {
+                sWhereArg = dk(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSDICHTGLAS")
+            {
+                sWhereArg = dk(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SPROSSENVARZULPROF")
+            {
+                sWhereArg = dk(t, "Y13_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGALLG")
+            {
+                sWhereArg = dk(t, "VOR_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGANSCHL")
+            {
+                sWhereArg = dk(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGVST")
+            {
+                sWhereArg = dk(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGBOGEN")
+            {
+                sWhereArg = dk(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGSONST")
+            {
+                sWhereArg = dk(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VORBELEGAUSFUEHRUNG")
+            {
+                sWhereArg = dk(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERZULAUSF")
+            {
+                sWhereArg = dk(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERZULPROF")
+            {
+                sWhereArg = dk(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERVERWEISTABNEW")
+            {
+                sWhereArg = dk(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDZULAESSIGEPROF")
+            {
+                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDZULKOPP")
+            {
+                sWhereArg = dk(t, "S05_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDZULROLLADENSYSTEME")
+            {
+                sWhereArg = dk(t, "s23_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDZULFLUEGELSYS")
+            {
+                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZULAESSIGEPROF")
+            {
+                sWhereArg = dk(t, "S21_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZULSYSTEME")
+            {
+                sWhereArg = dk(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZULSPROSSENVAR")
+            {
+                sWhereArg = dk(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZULVGLASVAR")
+            {
+                sWhereArg = dk(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERIENALLG")
+            {
+                sWhereArg = dk(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLD")
+            {
+                sWhereArg = dk(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLG")
+            {
+                sWhereArg = dk(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENVARALLG")
+            {
+                sWhereArg = dk(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSTEMEALLG")
+            {
+                sWhereArg = dk(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFMASSE")
+            {
+                sWhereArg = dk(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFAUSFDICHTVAR")
+            {
+                sWhereArg = dk(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZULBESCHLAG")
+            {
+                sWhereArg = dk(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_VGLASTAB")
+            {
+                sWhereArg = dk(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZBLDFALZDICHT")
+            {
+                sWhereArg = dk(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZFLGFALZDICHT")
+            {
+                sWhereArg = dk(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_FALZKZGLASFALZ")
+            {
+                sWhereArg = dk(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSKOPPTAB")
+            {
+                sWhereArg = dk(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSKOPPZUSATZPROF")
+            {
+                sWhereArg = dk(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP1")
+            {
+                sWhereArg = dk(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP2")
+            {
+                sWhereArg = dk(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP3")
+            {
+                sWhereArg = dk(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP4")
+            {
+                sWhereArg = dk(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP5")
+            {
+                sWhereArg = dk(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SYSSPROSSENTYP6")
+            {
+                sWhereArg = dk(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDRAHMENAUFBAU")
+            {
+                sWhereArg = dk(t, "S06_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDKAEMPFER")
+            {
+                sWhereArg = dk(t, "S07_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERBLDZUSPROF")
+            {
+                sWhereArg = dk(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGRAHMENAUFBAU")
+            {
+                sWhereArg = dk(t, "S13_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGZUSPROF")
+            {
+                sWhereArg = dk(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERVBFLGPROFDATEN")
+            {
+                sWhereArg = dk(t, "S17_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_SERFLGSTULP")
+            {
+                sWhereArg = dk(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFFORMELVST")
+            {
+                sWhereArg = dk(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_PROFFORMELRASTER")
+            {
+                sWhereArg = dk(t, "PR6_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "KST_UFPROFILKOMBINATION")
+            {
+                sWhereArg = dk(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+        }
+
+        if ("ALU_" == sPrefix)
+        {
+            if (psTableName == "ALU_BESCHICHTER")
+            {
+                sWhereArg = di(t, "BS_ID", psBeschichterIDs);
+            }
+            else if (psTableName == "ALU_BESCHICHTERAUSFPAL")
+            {
+                sWhereArg = di(t, "BAUS_BESCHICHTER", psBeschichterIDs);
+            }
+            else if (psTableName == "ALU_BESCHICHTERPREISGRUPPE")
+            {
+                sWhereArg = di(t, "BPRG_IDBESCHICHTER", psBeschichterIDs);
+            }
+            else if (psTableName == "ALU_BESCHICHTERRABATTGRUPPE")
+            {
+                sWhereArg = di(t, "BRAB_IDBESCHICHTER", psBeschichterIDs);
+            }
+            else if (psTableName == "ALU_AUSFGRUPPEN")
+            {
+                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_AUSFPALTECH")
+            {
+                sWhereArg = dj(t, "PALTECH_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_AUSFUEHRUNGTAB")
+            {
+                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_BEDINGUNGSATTRIBUT")
+            {
+                sWhereArg = dk(t, "BED_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_BEARBEITUNGSMAKRO")
+            {
+                sWhereArg = dk(t, "PBM_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_BEARBEITUNGSSYSTEM")
+            {
+                sWhereArg = dk(t, "PBS_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_BESTELLNUMMER")
+            {
+                sWhereArg = dj(t, "BNR_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_ECKVB_GLASLEI_DICHT")
+            {
+                sWhereArg = dk(t, "TE2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZALLG")
+            {
+                sWhereArg = dk(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZBLDFALZDICHT")
+            {
+                sWhereArg = dk(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZBLDFALZMASS")
+            {
+                sWhereArg = dk(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZFLGFALZDICHT")
+            {
+                sWhereArg = dk(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZFLGFALZMASS")
+            {
+                sWhereArg = dk(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZGLASFALZ")
+            {
+                sWhereArg = dk(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_FALZKZSONSTIGES")
+            {
+                sWhereArg = dk(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_HERSTELLER")
+            {
+                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_KOMPONENTENPREISGRUPPE")
+            {
+                sWhereArg = dj(t, "KPG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_LIEFERVARIANTEN")
+            {
+                sWhereArg = dk(t, "LIV_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PREISGRUPPEN")
+            {
+                sWhereArg = dj(t, "PRG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_PROFAUSFUEHRUNG")
+            {
+                sWhereArg = dk(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFAUSFUEHRUNGGRUPPENTAB")
+            {
+                sWhereArg = dk(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFFORMELDICHT")
+            {
+                sWhereArg = dk(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFFORMELGLAS")
+            {
+                sWhereArg = dk(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFFORMELHP")
+            {
+                sWhereArg = dk(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFILEALLG")
+            {
+                sWhereArg = dk(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFILGEWICHTSKLASSE")
+            {
+                sWhereArg = dk(t, "PGK_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFILGRUPPEN")
+            {
+                sWhereArg = dj(t, "PG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ALU_PROFMASSE")
+            {
+                sWhereArg = dk(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFPREISGRUPPEN")
+            {
+                sWhereArg = dk(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFZEITEN")
+            {
+                sWhereArg = dk(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFZULVW")
+            {
+                sWhereArg = dk(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFZUSATZPROF")
+            {
+                sWhereArg = dk(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_RABATTGRUPPEN")
+            {
+                sWhereArg = dk(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERBLD")
+            {
+                sWhereArg = dk(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERBLDZULFLUEGELSYS")
+            {
+                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERBLDZULROLLADENSYSTEME")
+            {
+                sWhereArg = dk(t, "S23_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERBLDZUSPROF")
+            {
+                sWhereArg = dk(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLG")
+            {
+                sWhereArg = dk(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGSTULP")
+            {
+                sWhereArg = dk(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGZULBESCHLAG")
+            {
+                sWhereArg = dk(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGZULSPROSSENVAR")
+            {
+                sWhereArg = dk(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGZULSYSTEME")
+            {
+                sWhereArg = dk(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGZULVGLASVAR")
+            {
+                sWhereArg = dk(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERFLGZUSPROF")
+            {
+                sWhereArg = dk(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERIENALLG")
+            {
+                sWhereArg = dk(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERVERWEISTAB")
+            {
+                sWhereArg = dk(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERZULAUSF")
+            {
+                sWhereArg = dk(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SERZULPROF")
+            {
+                sWhereArg = dk(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_STANGENLAENGE")
+            {
+                sWhereArg = dk(t, "STL_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSDICHTGLAS")
+            {
+                sWhereArg = dk(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSDICHTRAHMEN")
+            {
+                sWhereArg = dk(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSKOPPTAB")
+            {
+                sWhereArg = dk(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSKOPPZUSATZPROF")
+            {
+                sWhereArg = dk(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP1")
+            {
+                sWhereArg = dk(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP2")
+            {
+                sWhereArg = dk(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP3")
+            {
+                sWhereArg = dk(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP4")
+            {
+                sWhereArg = dk(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP5")
+            {
+                sWhereArg = dk(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENTYP6")
+            {
+                sWhereArg = dk(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSSPROSSENVARALLG")
+            {
+                sWhereArg = dk(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_SYSTEMEALLG")
+            {
+                sWhereArg = dk(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_TEXTEDICHTRAHMENFLG")
+            {
+                sWhereArg = dk(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_TEXTEECKVB")
+            {
+                sWhereArg = dk(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VERBINDERKENNZEICHEN")
+            {
+                sWhereArg = dk(t, "VKZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VGLASTAB")
+            {
+                sWhereArg = dk(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VGLASTABALLG")
+            {
+                sWhereArg = dk(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VGLASVARALLG")
+            {
+                sWhereArg = dk(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VORBELEGANSCHL")
+            {
+                sWhereArg = dk(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VORBELEGAUSFUEHRUNG")
+            {
+                sWhereArg = dk(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VORBELEGBOGEN")
+            {
+                sWhereArg = dk(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VORBELEGSONST")
+            {
+                sWhereArg = dk(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VORBELEGSTATIK")
+            {
+                sWhereArg = dk(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_UFPROFILKOMBINATION")
+            {
+                sWhereArg = dk(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_UF_BT_B_DIAGRAMM")
+            {
+                sWhereArg = dk(t, "BTB_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_VERBINDERSETS")
+            {
+                sWhereArg = dk(t, "VBS_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+            else if (psTableName == "ALU_PROFILDAEMMZONEN")
+            {
+                sWhereArg = dk(t, "PDZ_PROFILGRUPPE", psProfilgruppenIDs);
+            }
+        }
+
+        if ("ROLL" == sPrefix)
+        {
+            if (psTableName == "ROLL_AUSFGRUPPE")
+            {
+                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_AUSFPALETTE")
+            {
+                sWhereArg = dj(t, "PAL_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_AUSFTABELLE")
+            {
+                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_BEDIENSYSTEM")
+            {
+                sWhereArg = dj(t, "S01_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_HERSTELLER")
+            {
+                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_KASTENSYSTEM")
+            {
+                sWhereArg = dj(t, "S03_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_PANZERSYSTEM")
+            {
+                sWhereArg = dj(t, "S02_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_PROFILEALLG")
+            {
+                sWhereArg = dj(t, "P01_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_PROFILEAUSFUEHRUNG")
+            {
+                sWhereArg = dj(t, "P02_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_RABATTGRUPPEN")
+            {
+                sWhereArg = dj(t, "RA_HERSTELLER", psHerstellerIDs);
+            }
+            else if (psTableName == "ROLL_ROLLLADENSYSTEM")
+            {
+                sWhereArg = dj(t, "S04_HERSTELLER", psHerstellerIDs);
+            }
+        }
+
+        readCommand.CommandText = readCommand.CommandText + sWhereArg;
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildIntervallSelect(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        K_String_List* psHerstellerIDs,
+        K_String_List* psProfilgruppenIDs,
+        string psIntervallID)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        string sOrderBy = null;
+        psTableName = psTableName.ToUpper();
+        if (psTableName == "KST_DIFFENTRY")
+        {
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg = " WHERE DIF_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY DIF_ID";
+        }
+        else if (psTableName == "KST_PROFAUSFDICHTVAR")
+        {
+            sWhereArg = dk(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg += " AND PR12_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY PR12_ID";
+        }
+        else if (psTableName == "KST_PROFAUSFUEHRUNGTAB")
+        {
+            sWhereArg = dk(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg += " AND PR7_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY PR7_ID";
+        }
+
+        readCommand.CommandText += sWhereArg;
+        readCommand.CommandText += sOrderBy;
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildIntervallSelectUnfiltered(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        string psIntervallID)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        string sOrderBy = null;
+        psTableName = psTableName.ToUpper();
+
+        if (psTableName == "KST_DIFFENTRY")
+        {
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg = " WHERE DIF_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY DIF_ID";
+        }
+        else if (psTableName == "KST_PROFAUSFDICHTVAR")
+        {
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg += " WHERE PR12_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY PR12_ID";
+        }
+        else if (psTableName == "KST_PROFAUSFUEHRUNGTAB")
+        {
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg += " WHERE PR7_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY PR7_ID";
+        }
+        else if (psTableName == "PRFIVW_BEDINGUNGEN")
+        {
+            if (!string.IsNullOrEmpty(psIntervallID))
+            {
+                sWhereArg += " WHERE BED_ID > @IntervallID";
+                SetIntervallParameter(readCommand, psIntervallID);
+            }
+            sOrderBy = " ORDER BY BED_ID";
+        }
+
+        readCommand.CommandText += sWhereArg;
+        readCommand.CommandText += sOrderBy;
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildTransTexteSelect(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        K_String_List* psHerstellerKbz)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        psTableName = psTableName.ToUpper();
+
+        if (psTableName == "KST_TRANSTEXTE" || psTableName == "ALU_TRANSTEXTE")
+        {
+            sWhereArg = dj(t, "TRA_SECTION", psHerstellerKbz);
+        }
+
+        readCommand.CommandText += sWhereArg;
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildDiffEntrySelect(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        K_String_List* psHerstellerKbz)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        psTableName = psTableName.ToUpper();
+
+        if (psTableName == "KST_DIFFENTRY" || psTableName == "ALU_DIFFENTRY")
+        {
+            sWhereArg = dj(t, "DIF_KEYPATH0", psHerstellerKbz);
+            sWhereArg += " OR DIF_CLASSNR = 202";
+        }
+
+        readCommand.CommandText += sWhereArg;
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool BuildMaterialpreiseSelect(
+        K_SqlBulkImExportCtrl* t,
+        string psCommand,
+        SqlCommand readCommand,
+        string psTableName,
+        K_String_List* psCustomerIDs)
+    {
+        readCommand.CommandText = psCommand + QuoteTableName(psTableName) + "]";
+        readCommand.CommandTimeout = 1000;
+        string sWhereArg = null;
+        psTableName = psTableName.ToUpper();
+
+        if (psTableName == "KST_MATERIALPREISE" && !fo((K_List*)psCustomerIDs))
+        {
+            sWhereArg = dj(t, "MAT_HERSTELLER", psCustomerIDs);
+        }
+
+        readCommand.CommandText += sWhereArg;
+        return true;
+    }
+
+    internal static unsafe void ImportBtrFiles(
+        K_SqlBulkImExportCtrl* t,
+        K_LStringW* psImportPath,
+        K_LStringW* psConnectionString)
+    {
+        // Convert psImportPath and psConnectionString to managed strings
+        string importPath = ToNetString(psImportPath);
+        string connstr = ToNetString(psConnectionString);
+
+        string pattern = "Btr_*.xml";
+
+        SqlConnection c_conn = new SqlConnection(connstr);
+        bool bOpened = true;
+        try
+        {
+            c_conn.Open();
+        }
+        catch (SqlException)
+        {
+            bOpened = false;
+        }
+
+        if (bOpened)
+        {
+            var directory = new DirectoryInfo(importPath);
+            var filesFinder = directory.GetFiles(pattern);
+
+            foreach (FileInfo fileInfo in filesFinder)
+            {
+                string tableName = fileInfo.Name.ToUpper();
+                int idx = tableName.IndexOf(".XML");
+                if (idx > -1)
+                {
+                    tableName = tableName.Remove(idx);
+                    dm(t, tableName, c_conn);
+                }
+            }
+        }
+
+        c_conn.Close();
+    }
+
+    internal static unsafe string ToNetString(K_LStringW* psString)
+    {
+        return new string(fy((q*)psString));
+    }
+
+    // ==================== Module load / initialization ====================
+
+    internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
+    {
+        throw new ModuleLoadExceptionHandlerException(
+            "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n",
+            innerException,
+            nestedException);
+    }
+
+    internal static void ThrowModuleLoadException(string errorMessage)
+    {
+        throw new ModuleLoadException(errorMessage);
+    }
+
+    internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
+    {
+        throw new ModuleLoadException(errorMessage, innerException);
+    }
+
+    internal static void RegisterModuleUninitializer(EventHandler handler)
+    {
+        ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+    }
+
+    [SecuritySafeCritical]
+    internal static unsafe Guid FromGUID(_GUID* guid)
+    {
+        return new Guid(
+            (uint)(*(int*)guid),
+            (ushort)(*(ushort*)((byte*)guid + 4)),
+            (ushort)(*(ushort*)((byte*)guid + 6)),
+            (*(byte*)((byte*)guid + 8)),
+            (*(byte*)((byte*)guid + 9)),
+            (*(byte*)((byte*)guid + 10)),
+            (*(byte*)((byte*)guid + 11)),
+            (*(byte*)((byte*)guid + 12)),
+            (*(byte*)((byte*)guid + 13)),
+            (*(byte*)((byte*)guid + 14)),
+            (*(byte*)((byte*)guid + 15)));
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool __scrt_is_safe_for_managed_code()
+    {
+        return __scrt_native_dllmain_reason > 1 ? true : false;
+    }
+
+    [SecuritySafeCritical]
+    internal static unsafe int DefaultDomainCallback(void* cookie)
+    {
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+
+    [SecuritySafeCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsInitialization()
+    {
+        return (dv() && !bx) || (dw() && !cf && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsUninitialization()
+    {
+        return bv;
+    }
+
+    [SecuritySafeCritical]
+    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* t)
+    {
+        SetErrorMessage((ac*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        dz();
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static unsafe void InitializeUninitializer(LanguageSupport* t)
+    {
+        SetErrorMessage((ac*)t, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(DomainUnload);
+    }
+
+    [SecurityCritical]
+    internal static void UninitializeAppDomain()
+    {
+        _app_exit_callback();
+    }
+
+    [SecurityCritical]
+    internal static unsafe int UninitializeDefaultDomain(void* cookie)
+    {
+        _exit_callback();
+        bx = false;
+        if (cc)
+        {
+            _cexit();
+            __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
+            cc = false;
+        }
+        cf = false;
+        return 0;
+    }
+
+    [PrePrepareMethod]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SecurityCritical]
+    internal static void DomainUnload(object A_0, EventArgs A_1)
+    {
+        if (ca != 0 && Interlocked.Exchange(ref bt, 1) == 0)
+        {
+            bool state = Interlocked.Decrement(ref bz) == 0;
+            UninitializeAppDomain();
+            if (state)
+            {
+                ej();
+            }
+        }
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void Cleanup(LanguageSupport* t, Exception innerException)
+    {
+        try
+        {
+            bool state = Interlocked.Decrement(ref bz) == 0;
+            UninitializeAppDomain();
+            if (state)
+            {
+                ej();
+            }
+        }
+        catch (Exception e)
+        {
+            ThrowNestedModuleLoadException(innerException, e);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(innerException, null);
+        }
+    }
+
+    [SecurityCritical]
+    internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* t)
+    {
+        AllocHandle((ac*)t);
+        return t;
+    }
+
+    [SecurityCritical]
+    internal static unsafe void DestructLanguageSupport(LanguageSupport* t)
+    {
+        FreeHandle((ac*)t);
+    }
+
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static unsafe void Initialize(LanguageSupport* t)
+    {
+        bool flag = false;
+
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            SetErrorMessage((ac*)t, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref bz);
+                flag = true;
+            }
+
+            eg(t);
+        }
+        catch (Exception e)
+        {
+            if (flag)
+            {
+                Cleanup(t, e);
+            }
+            ThrowModuleLoadException(GetErrorMessage((ac*)t), e);
+        }
+        catch
+        {
+            if (flag)
+            {
+                Cleanup(t, null);
+            }
+            ThrowModuleLoadException(GetErrorMessage((ac*)t), null);
+        }
+    }
+
+    [SecuritySafeCritical]
+    internal static unsafe string GetErrorMessage(ac* t)
+    {
+        nint item = new IntPtr(*(int*)t);
+        GCHandle handle = (GCHandle)(IntPtr)item;
+        return (string)handle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static unsafe ac* SetErrorMessage(ac* _this, string t)
+    {
+        nint item = new IntPtr(*(int*)_this);
+        GCHandle handle = (GCHandle)(IntPtr)item;
+        handle.Target = t;
+        return _this;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static unsafe void FreeHandle(ac* t)
+    {
+        nint item = new IntPtr(*(int*)t);
+        GCHandle handle = (GCHandle)(IntPtr)item;
+        handle.Free();
+        *((int*)t) = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal static unsafe ac* AllocHandle(ac* t)
+    {
+        IntPtr item = (IntPtr)GCHandle.Alloc(null);
+        *((int*)t) = (int)item;
+        return t;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static unsafe ValueType GetLockHandle()
+    {
+        if (cm != null)
+        {
+            nint item = new IntPtr(cm);
+            return (ValueType)GCHandle.FromIntPtr(item);
+        }
+        return null;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static unsafe void SetLockObject(object value)
+    {
+        cm = 0;
+        ew(value);
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsLockInitialized()
+    {
+        if (ex() == null)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void AddLockRef()
+    {
+        if (!IsLockInitialized())
+        {
+            SetLockObject(new object());
+            cn = 0;
+        }
+        cn = cn + 1;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void RemoveLockRef()
+    {
+        cn = cn - 1;
+        if (cn == 0)
+        {
+            ey();
+        }
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool AddLockRefAndCheck()
+    {
+        AddLockRef();
+        return IsLockInitialized();
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static void ReleaseLockRef()
+    {
+        RemoveLockRef();
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static unsafe int _initatexit_m()
+    {
+        bool flag = true;
+        int result = 0;
+        if (AddLockRefAndCheck() == flag)
+        {
+            IntPtr item = Marshal.AllocHGlobal(128);
+            ck = (delegate*<void>*)EncodePointer(item.ToPointer());
+            co = ck;
+            cl = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal static unsafe int _initatexit_app_domain()
+    {
+        bool flag = true;
+        if (AddLockRefAndCheck() == flag)
+        {
+            IntPtr item = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(item.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(ThisModule).Module.ModuleHandle;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
+    {
+        RuntimeMethodHandle runtimeMethodHandle = GetThisModuleHandle().ResolveMethodHandle((int)methodToken);
+        nint item = runtimeMethodHandle.GetFunctionPointer();
+        return (delegate*<void*>)item.ToPointer();
+    }
+}
