@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using b;
+
+// the other half of Module1: its state, the controller's constructor, the WHERE clauses of the selects,
+// the import of one Btr file, and the module's start and exit
+internal partial class Module1
+{
+    internal static unsafe ISqlBulkImExport* gpkSqlBulkImExport;
+
+    // the default domain: its per-process part initialized (bx), its native part initialized (cf),
+    // and that from the module's own start (cc)
+    internal static bool bx;
+    internal static bool cf;
+    internal static bool cc;
+
+    // this domain: needs uninitialization (bv), unloaded (bt), domains initialized (bz), initialized (ca)
+    internal static bool bv;
+    internal static int bt;
+    internal static int bz;
+    internal static int ca;
+
+    // the lock: its GCHandle (cm) and its references (cn)
+    internal static nint cm;
+    internal static int cn;
+
+    // the process atexit list: begin (ck), end (co), size (cl)
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* ck;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* co;
+
+    [FixedAddressValueType]
+    internal static uint cl;
+
+    // no DllMain call under way
+    internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+
+    internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+    // the C++ module's own start
+    [ModuleInitializer]
+    internal static unsafe void ModuleStart()
+    {
+        LanguageSupport languageSupport;
+        ConstructLanguageSupport(&languageSupport);
+        try
+        {
+            Initialize(&languageSupport);
+        }
+        finally
+        {
+            DestructLanguageSupport(&languageSupport);
+        }
+    }
+
+    internal static unsafe K_SqlBulkImExportCtrl* cu(K_SqlBulkImExportCtrl* t)
+    {
+        *t = default;
+        return t;
+    }
+
+    // " WHERE psColumn IN ('id', …)" for the Hersteller ids or short names, or the customer ids
+    internal static unsafe string dj(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psIDs)
+    {
+        var ids = new List<string>();
+        v it;
+        for (fl(&it, (w*)psIDs); fi(&it); fj(&it))
+        {
+            ids.Add("'" + ToNetString(fh(&it)).Replace("'", "''") + "'");
+        }
+        return " WHERE " + psColumn + " IN (" + string.Join(", ", ids) + ")";
+    }
+
+    // the same for the Profilgruppen ids
+    internal static unsafe string dk(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psProfilgruppenIDs)
+    {
+        return dj(t, psColumn, psProfilgruppenIDs);
+    }
+
+    // the same for the Beschichter ids
+    internal static unsafe string di(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psBeschichterIDs)
+    {
+        return dj(t, psColumn, psBeschichterIDs);
+    }
+
+    // replaces the rows of the table psTableName by those of the Btr file psFile (DataSet XML)
+    internal static unsafe void dm(K_SqlBulkImExportCtrl* t, string psTableName, string psFile, SqlConnection c_conn)
+    {
+        var ds = new DataSet();
+        ds.ReadXml(psFile);
+
+        SqlCommand c_command = c_conn.CreateCommand();
+        c_command.CommandText = "DELETE FROM [" + QuoteTableName(psTableName) + "]";
+        c_command.CommandTimeout = 1000;
+        c_command.ExecuteNonQuery();
+
+        foreach (DataTable table in ds.Tables)
+        {
+            using (var bulkCopy = new SqlBulkCopy(c_conn))
+            {
+                bulkCopy.DestinationTableName = "[" + QuoteTableName(psTableName) + "]";
+                bulkCopy.BulkCopyTimeout = 1000;
+                foreach (DataColumn column in table.Columns)
+                {
+                    bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                }
+                bulkCopy.WriteToServer(table);
+            }
+        }
+    }
+
+    internal static unsafe void eg(LanguageSupport* t)
+    {
+        if (NeedsInitialization())
+        {
+            InitializeDefaultAppDomain(t);
+        }
+        _initatexit_app_domain();
+        InitializeUninitializer(t);
+        ca = 1;
+        bv = true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool dv()
+    {
+        return AppDomain.CurrentDomain.IsDefaultAppDomain();
+    }
+
+    // this build has no native code
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool dw()
+    {
+        return false;
+    }
+
+    internal static unsafe void dz()
+    {
+        _initatexit_m();
+        DefaultDomainCallback(null);
+        bx = true;
+    }
+
+    internal static unsafe void ej()
+    {
+        if (NeedsUninitialization())
+        {
+            UninitializeDefaultDomain(null);
+        }
+    }
+
+    internal static void ew(object value)
+    {
+        if (value != null)
+        {
+            cm = GCHandle.ToIntPtr(GCHandle.Alloc(value));
+        }
+    }
+
+    internal static object ex()
+    {
+        return cm != 0 ? GCHandle.FromIntPtr(cm).Target : null;
+    }
+
+    internal static void ey()
+    {
+        ((GCHandle)GetLockHandle()).Free();
+        cm = 0;
+    }
+
+    internal static unsafe void _exit_callback()
+    {
+        RunExitList(ref ck, ref co, ref cl);
+    }
+
+    internal static unsafe void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+    }
+
+    // calls the functions of an atexit list from its end back, frees the list and releases its lock reference
+    private static unsafe void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end, ref uint size)
+    {
+        if (size == 0)
+        {
+            return;
+        }
+        delegate*<void>* first = (delegate*<void>*)DecodePointer(begin);
+        delegate*<void>* last = (delegate*<void>*)DecodePointer(end);
+        try
+        {
+            while (--last >= first)
+            {
+                delegate*<void> function = (delegate*<void>)DecodePointer((void*)*last);
+                if (function != null)
+                {
+                    function();
+                }
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal((IntPtr)first);
+            begin = null;
+            end = null;
+            size = 0;
+            ReleaseLockRef();
+        }
+    }
+}
