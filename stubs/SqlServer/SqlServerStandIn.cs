@@ -139,7 +139,8 @@ public sealed class SqlServerStandIn : IDisposable
     private static void Batch(SqliteConnection db, byte[] message, Tds answer, ref string bulkTable)
     {
         // the SQL text follows the ALL_HEADERS block, whose first four bytes give its length
-        string sql = Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)).Trim();
+        int headers = BitConverter.ToInt32(message, 0);
+        string sql = Encoding.Unicode.GetString(message, headers, message.Length - headers).Trim();
         Match m = Regex.Match(sql, @"^insert bulk (\[(?:[^\]]|\]\])*\]|\S+)", Options);
         if (m.Success)
         {
