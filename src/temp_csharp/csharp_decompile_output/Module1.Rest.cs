@@ -94,9 +94,10 @@ internal partial class Module1
     {
         var ds = new DataSet();
         ds.ReadXml(psFile);
+        string sTable = "[" + QuoteTableName(psTableName) + "]";
 
         SqlCommand c_command = c_conn.CreateCommand();
-        c_command.CommandText = "DELETE FROM [" + QuoteTableName(psTableName) + "]";
+        c_command.CommandText = "DELETE FROM " + sTable;
         c_command.CommandTimeout = 1000;
         c_command.ExecuteNonQuery();
 
@@ -104,7 +105,7 @@ internal partial class Module1
         {
             using (var bulkCopy = new SqlBulkCopy(c_conn))
             {
-                bulkCopy.DestinationTableName = "[" + QuoteTableName(psTableName) + "]";
+                bulkCopy.DestinationTableName = sTable;
                 bulkCopy.BulkCopyTimeout = 1000;
                 foreach (DataColumn column in table.Columns)
                 {
