@@ -62,9 +62,9 @@ public unsafe class SqlServerTests : IDisposable
         table.WriteXml(Path.Combine(folder, name + ".xml"));
     }
 
-    private void Import(string connectionString)
+    private bool Import(string connectionString)
     {
-        Module1.ImportBtrFiles(T, K_Host.MakeLStringW(folder), K_Host.MakeLStringW(connectionString));
+        return Module1.ImportBtrFiles(T, K_Host.MakeLStringW(folder), K_Host.MakeLStringW(connectionString));
     }
 
     [Fact]
@@ -83,15 +83,26 @@ public unsafe class SqlServerTests : IDisposable
         WriteBtrFile("Btr_Artikel", new object[] { 1, "Fenster" }, new object[] { 2, "O'Tür" });
         WriteBtrFile("Btr_Farbe", new object[] { "weiß" });
 
-        Import(ConnectionString);
-        Import(ConnectionString);
+        Assert.True(Import(ConnectionString));
+        Assert.True(Import(ConnectionString));
 
         Assert.Equal(new[] { "1 Fenster", "2 O'Tür" }, Sql("select C0 || ' ' || C1 from BTR_ARTIKEL order by C0"));
         Assert.Equal(new[] { "weiß" }, Sql("select C0 from BTR_FARBE"));
     }
 
     [Fact]
-    public void ImportBtrFilesFromAServerThatCannotBeOpenedImportsNothingAndThrowsNothing()
+    public void ImportBtrFilesWhoseBulkCopyFailsKeepsTheOldRows()
+    {
+        Sql("create table BTR_FARBE (C0 nvarchar(20)); insert into BTR_FARBE values ('alt')");
+        WriteBtrFile("Btr_Farbe", new object[] { "weiß", 1 });
+
+        Assert.Throws<InvalidOperationException>(() => Import(ConnectionString));
+
+        Assert.Equal(new[] { "alt" }, Sql("select C0 from BTR_FARBE"));
+    }
+
+    [Fact]
+    public void ImportBtrFilesFromAServerThatCannotBeOpenedImportsNothingAndSaysSo()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);
         closed.Start();
@@ -100,7 +111,7 @@ public unsafe class SqlServerTests : IDisposable
         Sql("create table BTR_FARBE (C0 nvarchar(20))");
         WriteBtrFile("Btr_Farbe", new object[] { "weiß" });
 
-        Import("Data Source=127.0.0.1," + port + ";User ID=sa;Password=sa;Connect Timeout=2");
+        Assert.False(Import("Data Source=127.0.0.1," + port + ";User ID=sa;Password=sa;Connect Timeout=2"));
 
         Assert.Empty(Sql("select C0 from BTR_FARBE"));
     }

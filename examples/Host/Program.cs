@@ -24,7 +24,11 @@ internal static unsafe class Program
                 }
                 return 0;
             case "import" when args.Length == 3:
-                Module1.ImportBtrFiles(t, K_Host.MakeLStringW(args[1]), K_Host.MakeLStringW(args[2]));
+                if (!Module1.ImportBtrFiles(t, K_Host.MakeLStringW(args[1]), K_Host.MakeLStringW(args[2])))
+                {
+                    Console.Error.WriteLine("the server can't be opened: nothing imported");
+                    return 1;
+                }
                 return 0;
             default:
                 Console.WriteLine("SqlBulkImExport loaded, initialized: " + (Module1.ca != 0));

@@ -1,7 +1,7 @@
 // Stand-in for SQL Server: a TDS server on 127.0.0.1 that runs what System.Data.SqlClient sends on
 // SQLite and keeps the data in a SQLite file. It speaks as much TDS as this module's jobs need:
 // pre-login (no encryption), login, SQL batches (`exec sp_help` answered from SQLite's own table
-// list, every other statement run as written), and SqlBulkCopy's exchange (its first batch, then
+// list, every other statement run as written), transactions (begin, commit, rollback) and SqlBulkCopy's exchange (its first batch, then
 // `insert bulk`, then the bulk-load message whose rows go into the table). Column types: int and
 // nvarchar. Start: SqlServer PORT FILE (port 0: a free one).
 using System;
@@ -90,6 +90,10 @@ public sealed class SqlServerStandIn : IDisposable
                     {
                         BulkLoad(db, message, bulkTable, answer);
                     }
+                    else if (type == 0x0E)
+                    {
+                        Transaction(db, message, answer);
+                    }
                     Send(stream, answer.ToArray());
                 }
             }
@@ -151,10 +155,10 @@ public sealed class SqlServerStandIn : IDisposable
         m = Regex.Match(sql, @"^select @@trancount; SET FMTONLY ON select \* from (.*) SET FMTONLY OFF", Options);
         if (m.Success)
         {
-            // SqlBulkCopy's first batch: no transaction open, the table's columns, and their collations (none)
+            // SqlBulkCopy's first batch: whether a transaction is open, the table's columns, and their collations (none)
             string table = m.Groups[1].Value;
             string name = table.StartsWith("[") ? table.Substring(1, table.Length - 2).Replace("]]", "]") : table;
-            sql = "select 0; select * from " + table + " where 0; select cid + 1 as colid, name, null as tds_collation_100, null as collation_name from pragma_table_info('" + name.Replace("'", "''") + "')";
+            sql = "select " + (SQLitePCL.raw.sqlite3_get_autocommit(db.Handle) == 0 ? 1 : 0) + "; select * from " + table + " where 0; select cid + 1 as colid, name, null as tds_collation_100, null as collation_name from pragma_table_info('" + name.Replace("'", "''") + "')";
         }
         else if (Regex.IsMatch(sql, @"^exec\s+sp_help$", Options))
         {
@@ -214,6 +218,19 @@ public sealed class SqlServerStandIn : IDisposable
         }
     }
 
+    // a transaction manager request (begin 5, commit 7, rollback 8, after ALL_HEADERS), run on SQLite
+    private static void Transaction(SqliteConnection db, byte[] message, Tds answer)
+    {
+        int request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
+        using (SqliteCommand command = db.CreateCommand())
+        {
+            command.CommandText = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK";
+            command.ExecuteNonQuery();
+        }
+        answer.TransactionChange(request == 5 ? (byte)8 : (byte)(request + 2));
+        answer.Done(0, 0);
+    }
+
     // the bulk-load message: COLMETADATA, then a ROW token a row, into the table of `insert bulk`
     private static void BulkLoad(SqliteConnection db, byte[] message, string table, Tds answer)
     {
@@ -228,9 +245,10 @@ public sealed class SqlServerStandIn : IDisposable
             reader.ReadBytes(types[i] == 0x26 ? 1 : 7);
             names[i] = "[" + Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2)).Replace("]", "]]") + "]";
         }
-        using (SqliteTransaction transaction = db.BeginTransaction())
         using (SqliteCommand command = db.CreateCommand())
         {
+            command.CommandText = "SAVEPOINT bulk";
+            command.ExecuteNonQuery();
             command.CommandText = "insert into " + table + " (" + string.Join(", ", names) + ") values (" + string.Join(", ", names.Select((n, i) => "$p" + i)) + ")";
             long rows = 0;
             while (reader.ReadByte() == 0xD1)
@@ -243,7 +261,9 @@ public sealed class SqlServerStandIn : IDisposable
                 command.ExecuteNonQuery();
                 rows++;
             }
-            transaction.Commit();
+            command.Parameters.Clear();
+            command.CommandText = "RELEASE bulk";
+            command.ExecuteNonQuery();
             answer.Done(0x10, rows);
         }
     }
@@ -315,6 +335,17 @@ public sealed class SqlServerStandIn : IDisposable
             body.Write(new byte[] { 15, 0, 0x07, 0xD0 });
             Token(0xAD, body);
             Done(0, 0);
+        }
+
+        // ENVCHANGE of a transaction begun (8: its descriptor as the new value), committed (9) or rolled back (10: as the old)
+        public void TransactionChange(byte type)
+        {
+            var body = new Tds();
+            byte[] descriptor = { 8, 1, 0, 0, 0, 0, 0, 0, 0 };
+            body.Write(type);
+            body.Write(type == 8 ? descriptor : new byte[] { 0 });
+            body.Write(type == 8 ? new byte[] { 0 } : descriptor);
+            Token(0xE3, body);
         }
 
         public void Error(string message)

@@ -89,30 +89,37 @@ internal partial class Module1
         return dj(t, psColumn, psBeschichterIDs);
     }
 
-    // replaces the rows of the table psTableName by those of the Btr file psFile (DataSet XML)
+    // replaces the rows of the table psTableName by those of the Btr file psFile (DataSet XML), in one
+    // transaction: a failed bulk copy rolls the DELETE back
     internal static unsafe void dm(K_SqlBulkImExportCtrl* t, string psTableName, string psFile, SqlConnection c_conn)
     {
         var ds = new DataSet();
         ds.ReadXml(psFile);
         string sTable = "[" + QuoteTableName(psTableName) + "]";
 
-        SqlCommand c_command = c_conn.CreateCommand();
-        c_command.CommandText = "DELETE FROM " + sTable;
-        c_command.CommandTimeout = 1000;
-        c_command.ExecuteNonQuery();
-
-        foreach (DataTable table in ds.Tables)
+        using (SqlTransaction c_transaction = c_conn.BeginTransaction())
         {
-            using (var bulkCopy = new SqlBulkCopy(c_conn))
+            SqlCommand c_command = c_conn.CreateCommand();
+            c_command.Transaction = c_transaction;
+            c_command.CommandText = "DELETE FROM " + sTable;
+            c_command.CommandTimeout = 1000;
+            c_command.ExecuteNonQuery();
+
+            foreach (DataTable table in ds.Tables)
             {
-                bulkCopy.DestinationTableName = sTable;
-                bulkCopy.BulkCopyTimeout = 1000;
-                foreach (DataColumn column in table.Columns)
+                using (var bulkCopy = new SqlBulkCopy(c_conn, SqlBulkCopyOptions.Default, c_transaction))
                 {
-                    bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                    bulkCopy.DestinationTableName = sTable;
+                    bulkCopy.BulkCopyTimeout = 1000;
+                    foreach (DataColumn column in table.Columns)
+                    {
+                        bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                    }
+                    bulkCopy.WriteToServer(table);
                 }
-                bulkCopy.WriteToServer(table);
             }
+
+            c_transaction.Commit();
         }
     }
 

@@ -1265,7 +1265,8 @@ internal partial class Module1
         return true;
     }
 
-    internal static unsafe void ImportBtrFiles(
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ImportBtrFiles(
         K_SqlBulkImExportCtrl* t,
         K_LStringW* psImportPath,
         K_LStringW* psConnectionString)
@@ -1305,6 +1306,7 @@ internal partial class Module1
         }
 
         c_conn.Close();
+        return bOpened;
     }
 
     internal static unsafe string ToNetString(K_LStringW* psString)
