@@ -1,9 +1,9 @@
 // Stand-in for SQL Server: a TDS server on 127.0.0.1 that runs what System.Data.SqlClient sends on
 // SQLite and keeps the data in a SQLite file. It speaks as much TDS as this module's jobs need:
 // pre-login (no encryption), login, SQL batches (`exec sp_help` answered from SQLite's own table
-// list, every other statement run as written), transactions (begin, commit, rollback) and SqlBulkCopy's exchange (its first batch, then
-// `insert bulk`, then the bulk-load message whose rows go into the table). Column types: int and
-// nvarchar. Start: SqlServer PORT FILE (port 0: a free one).
+// list, every other statement run as written), transactions (begin, commit, rollback) and
+// SqlBulkCopy's exchange (its first batch, then `insert bulk`, then the bulk-load message whose rows
+// go into the table). Column types: int and nvarchar. Start: SqlServer PORT FILE (port 0: a free one).
 using System;
 using System.IO;
 using System.Linq;
