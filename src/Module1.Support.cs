@@ -6,8 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using b;
 
-// the other half of Module1: its state, the controller's constructor, the WHERE clauses of the selects,
-// the import of one Btr file, and the module's start and exit
+// Module1's state and helpers: the controller's constructor, the WHERE clauses of the selects, the
+// import of one Btr file, and the module's start and exit
 internal partial class Module1
 {
     internal static unsafe ISqlBulkImExport* gpkSqlBulkImExport;
