@@ -12,31 +12,30 @@ internal partial class Module1
 {
     internal static unsafe ISqlBulkImExport* gpkSqlBulkImExport;
 
-    // the default domain: its per-process part initialized (bx), its native part initialized (cf),
-    // and that from the module's own start (cc)
-    internal static bool bx;
-    internal static bool cf;
-    internal static bool cc;
+    // the default domain
+    internal static bool InitializedPerProcess;
+    internal static bool InitializedNative;
+    internal static bool InitializedNativeFromModuleStart;
 
-    // this domain: needs uninitialization (bv), unloaded (bt), domains initialized (bz), initialized (ca)
-    internal static bool bv;
-    internal static int bt;
-    internal static int bz;
-    internal static int ca;
+    // this domain
+    internal static bool UninitializeOnUnload;
+    internal static int Uninitialized;
+    internal static int DomainCount;
+    internal static int Initialized;
 
-    // the lock: its GCHandle (cm) and its references (cn)
-    internal static nint cm;
-    internal static int cn;
+    // the lock: its GCHandle and its references
+    internal static nint LockHandle;
+    internal static int LockRefCount;
 
-    // the process atexit list: begin (ck), end (co), size (cl)
+    // the process atexit list
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* ck;
-
-    [FixedAddressValueType]
-    internal static unsafe delegate*<void>* co;
+    internal static unsafe delegate*<void>* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal static uint cl;
+    internal static unsafe delegate*<void>* __onexitend_m;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size;
 
     // no DllMain call under way
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
@@ -131,8 +130,8 @@ internal partial class Module1
         }
         _initatexit_app_domain();
         InitializeUninitializer(t);
-        ca = 1;
-        bv = true;
+        Initialized = 1;
+        UninitializeOnUnload = true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -152,7 +151,7 @@ internal partial class Module1
     {
         _initatexit_m();
         DefaultDomainCallback(null);
-        bx = true;
+        InitializedPerProcess = true;
     }
 
     internal static unsafe void ej()
@@ -167,24 +166,24 @@ internal partial class Module1
     {
         if (value != null)
         {
-            cm = GCHandle.ToIntPtr(GCHandle.Alloc(value));
+            LockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value));
         }
     }
 
     internal static object ex()
     {
-        return cm != 0 ? GCHandle.FromIntPtr(cm).Target : null;
+        return LockHandle != 0 ? GCHandle.FromIntPtr(LockHandle).Target : null;
     }
 
     internal static void ey()
     {
         ((GCHandle)GetLockHandle()).Free();
-        cm = 0;
+        LockHandle = 0;
     }
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref ck, ref co, ref cl);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
     }
 
     internal static unsafe void _app_exit_callback()

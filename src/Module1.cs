@@ -1373,13 +1373,13 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return (dv() && !bx) || (dw() && !cf && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+        return (dv() && !InitializedPerProcess) || (dw() && !InitializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return bv;
+        return UninitializeOnUnload;
     }
 
     [SecuritySafeCritical]
@@ -1407,14 +1407,14 @@ internal partial class Module1
     internal static unsafe int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        bx = false;
-        if (cc)
+        InitializedPerProcess = false;
+        if (InitializedNativeFromModuleStart)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            cc = false;
+            InitializedNativeFromModuleStart = false;
         }
-        cf = false;
+        InitializedNative = false;
         return 0;
     }
 
@@ -1423,9 +1423,9 @@ internal partial class Module1
     [SecurityCritical]
     internal static void DomainUnload(object A_0, EventArgs A_1)
     {
-        if (ca != 0 && Interlocked.Exchange(ref bt, 1) == 0)
+        if (Initialized != 0 && Interlocked.Exchange(ref Uninitialized, 1) == 0)
         {
-            bool state = Interlocked.Decrement(ref bz) == 0;
+            bool state = Interlocked.Decrement(ref DomainCount) == 0;
             UninitializeAppDomain();
             if (state)
             {
@@ -1441,7 +1441,7 @@ internal partial class Module1
     {
         try
         {
-            bool state = Interlocked.Decrement(ref bz) == 0;
+            bool state = Interlocked.Decrement(ref DomainCount) == 0;
             UninitializeAppDomain();
             if (state)
             {
@@ -1488,7 +1488,7 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref bz);
+                Interlocked.Increment(ref DomainCount);
                 flag = true;
             }
 
@@ -1553,9 +1553,9 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe ValueType GetLockHandle()
     {
-        if (cm != null)
+        if (LockHandle != null)
         {
-            nint item = new IntPtr(cm);
+            nint item = new IntPtr(LockHandle);
             return (ValueType)GCHandle.FromIntPtr(item);
         }
         return null;
@@ -1565,7 +1565,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void SetLockObject(object value)
     {
-        cm = 0;
+        LockHandle = 0;
         ew(value);
     }
 
@@ -1588,17 +1588,17 @@ internal partial class Module1
         if (!IsLockInitialized())
         {
             SetLockObject(new object());
-            cn = 0;
+            LockRefCount = 0;
         }
-        cn = cn + 1;
+        LockRefCount = LockRefCount + 1;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal static void RemoveLockRef()
     {
-        cn = cn - 1;
-        if (cn == 0)
+        LockRefCount = LockRefCount - 1;
+        if (LockRefCount == 0)
         {
             ey();
         }
@@ -1629,9 +1629,9 @@ internal partial class Module1
         if (AddLockRefAndCheck() == flag)
         {
             IntPtr item = Marshal.AllocHGlobal(128);
-            ck = (delegate*<void>*)EncodePointer(item.ToPointer());
-            co = ck;
-            cl = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(item.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;

@@ -32,23 +32,23 @@ public unsafe class ModuleTests
     [Fact]
     public void DomainUnloadRunsTheExitListsFromTheEndBackOnceAndReleasesTheLock()
     {
-        Assert.Equal(1, Module1.ca);
-        Assert.True(Module1.bx);
+        Assert.Equal(1, Module1.Initialized);
+        Assert.True(Module1.InitializedPerProcess);
         Assert.True(Module1.NeedsUninitialization());
         Assert.NotNull(Module1.ex());
-        Assert.Equal(32u, Module1.cl);
+        Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
         Register(ref Module1.__onexitend_app_domain, &First);
         Register(ref Module1.__onexitend_app_domain, &Second);
-        Register(ref Module1.co, &Process);
+        Register(ref Module1.__onexitend_m, &Process);
 
         Module1.DomainUnload(null, EventArgs.Empty);
 
         Assert.Equal(new[] { "second", "first", "process" }, calls);
-        Assert.False(Module1.bx);
+        Assert.False(Module1.InitializedPerProcess);
         Assert.Null(Module1.ex());
-        Assert.Equal(0, Module1.cn);
-        Assert.Equal(0u, Module1.cl);
+        Assert.Equal(0, Module1.LockRefCount);
+        Assert.Equal(0u, Module1.__exit_list_size);
 
         Module1.DomainUnload(null, EventArgs.Empty);
 

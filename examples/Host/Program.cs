@@ -31,7 +31,7 @@ internal static unsafe class Program
                 }
                 return 0;
             default:
-                Console.WriteLine("SqlBulkImExport loaded, initialized: " + (Module1.ca != 0));
+                Console.WriteLine("SqlBulkImExport loaded, initialized: " + (Module1.Initialized != 0));
                 Console.Error.WriteLine("usage: select KIND TABLE [--hersteller ID,…] [--profilgruppen ID,…] [--beschichter ID,…] [--intervall ID]");
                 Console.Error.WriteLine("         KIND: filtered, intervall, unfiltered, transtexte, diffentry, materialpreise");
                 Console.Error.WriteLine("       tables \"CONNECTION STRING\" [--owner] PATTERN…");
