@@ -58,14 +58,14 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe K_SqlBulkImExportCtrl* cu(K_SqlBulkImExportCtrl* t)
+    internal static unsafe K_SqlBulkImExportCtrl* ConstructSqlBulkImExportCtrl(K_SqlBulkImExportCtrl* t)
     {
         *t = default;
         return t;
     }
 
     // " WHERE psColumn IN ('id', …)" for the Hersteller ids or short names, or the customer ids
-    internal static unsafe string dj(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psIDs)
+    internal static unsafe string BuildHerstellerWhere(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psIDs)
     {
         var ids = new List<string>();
         v it;
@@ -77,20 +77,20 @@ internal partial class Module1
     }
 
     // the same for the Profilgruppen ids
-    internal static unsafe string dk(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psProfilgruppenIDs)
+    internal static unsafe string BuildProfilgruppenWhere(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psProfilgruppenIDs)
     {
-        return dj(t, psColumn, psProfilgruppenIDs);
+        return BuildHerstellerWhere(t, psColumn, psProfilgruppenIDs);
     }
 
     // the same for the Beschichter ids
-    internal static unsafe string di(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psBeschichterIDs)
+    internal static unsafe string BuildBeschichterWhere(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psBeschichterIDs)
     {
-        return dj(t, psColumn, psBeschichterIDs);
+        return BuildHerstellerWhere(t, psColumn, psBeschichterIDs);
     }
 
     // replaces the rows of the table psTableName by those of the Btr file psFile (DataSet XML), in one
     // transaction: a failed bulk copy rolls the DELETE back
-    internal static unsafe void dm(K_SqlBulkImExportCtrl* t, string psTableName, string psFile, SqlConnection c_conn)
+    internal static unsafe void ImportBtrFile(K_SqlBulkImExportCtrl* t, string psTableName, string psFile, SqlConnection c_conn)
     {
         var ds = new DataSet();
         ds.ReadXml(psFile);
@@ -122,7 +122,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void eg(LanguageSupport* t)
+    internal static unsafe void InitializeAppDomain(LanguageSupport* t)
     {
         if (NeedsInitialization())
         {
@@ -135,26 +135,26 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool dv()
+    internal static bool IsDefaultDomain()
     {
         return AppDomain.CurrentDomain.IsDefaultAppDomain();
     }
 
     // this build has no native code
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool dw()
+    internal static bool HasNativeCode()
     {
         return false;
     }
 
-    internal static unsafe void dz()
+    internal static unsafe void InitializeDefaultDomain()
     {
         _initatexit_m();
         DefaultDomainCallback(null);
         InitializedPerProcess = true;
     }
 
-    internal static unsafe void ej()
+    internal static unsafe void UninitializeDefaultDomainIfNeeded()
     {
         if (NeedsUninitialization())
         {
@@ -162,7 +162,7 @@ internal partial class Module1
         }
     }
 
-    internal static void ew(object value)
+    internal static void AllocLockHandle(object value)
     {
         if (value != null)
         {
@@ -170,12 +170,12 @@ internal partial class Module1
         }
     }
 
-    internal static object ex()
+    internal static object GetLockObject()
     {
         return LockHandle != 0 ? GCHandle.FromIntPtr(LockHandle).Target : null;
     }
 
-    internal static void ey()
+    internal static void FreeLockHandle()
     {
         ((GCHandle)GetLockHandle()).Free();
         LockHandle = 0;

@@ -242,7 +242,7 @@ internal partial class Module1
             {
                 if (t != null)
                 {
-                    result = cu(t);
+                    result = ConstructSqlBulkImExportCtrl(t);
                 }
                 else
                 {
@@ -360,359 +360,359 @@ internal partial class Module1
         {
             if (psTableName == "KST_HERSTELLER")
             {
-                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "HST_ID", psHerstellerIDs);
             }
             else if (psTableName == "KST_AUSFPALTECH")
             {
-                sWhereArg = dj(t, "PALTECH_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PALTECH_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_PREISGRUPPEN")
             {
-                sWhereArg = dj(t, "PRG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PRG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_PROFILGRUPPEN")
             {
-                sWhereArg = dj(t, "PG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_AUSFGRUPPEN")
             {
-                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_AUSFUEHRUNGTAB")
             {
-                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AUF_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_BESTELLNUMMER")
             {
-                sWhereArg = dj(t, "BNR_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "BNR_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "KST_RABATTGRUPPEN")
             {
-                sWhereArg = dk(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_TEXTDICHTFORMELN")
             {
-                sWhereArg = dk(t, "TDF_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TDF_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_TEXTEDICHTRAHMENFLG")
             {
-                sWhereArg = dk(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_TEXTEECKVB")
             {
-                sWhereArg = dk(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFILEALLG")
             {
-                sWhereArg = dk(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFZULVW")
             {
-                sWhereArg = dk(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFFORMELHP")
             {
-                sWhereArg = dk(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VGLASVARALLG")
             {
-                sWhereArg = dk(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VGLASTABALLG")
             {
-                sWhereArg = dk(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTTABELLE")
             {
-                sWhereArg = dk(t, "V01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "V01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZALLG")
             {
-                sWhereArg = dk(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZBLDFALZMASS")
             {
-                sWhereArg = dk(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZFLGFALZMASS")
             {
-                sWhereArg = dk(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZAUSFALZ")
             {
-                sWhereArg = dk(t, "FKA_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKA_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZSONSTIGES")
             {
-                sWhereArg = dk(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTVARALLG")
             {
-                sWhereArg = dk(t, "VSV_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VSV_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTBESCHLAGALLG")
             {
-                sWhereArg = dk(t, "VSB_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VSB_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTBESCHLAGVARIANTEN")
             {
-                sWhereArg = dk(t, "VBV_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VBV_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTBESCHLAGRAHMEN")
             {
-                sWhereArg = dk(t, "VSR_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VSR_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VSTBESCHLAGZUORDNUNG")
             {
-                sWhereArg = dk(t, "VSZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VSZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFFORMELGLAS")
             {
-                sWhereArg = dk(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFFORMELDICHT")
             {
-                sWhereArg = dk(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFAUSFUEHRUNGTAB")
             {
-                sWhereArg = dk(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFAUSFUEHRUNGGRUPPENTAB")
             {
-                sWhereArg = dk(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFPREISGRUPPEN")
             {
-                sWhereArg = dk(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFVSTTAB")
             {
-                sWhereArg = dk(t, "PR8_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR8_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFVSTAUFBAU")
             {
-                sWhereArg = dk(t, "PR13_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR13_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFZUSATZPROF")
             {
-                sWhereArg = dk(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFZEITEN")
             {
-                sWhereArg = dk(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFPREISE")
             {
-                sWhereArg = dk(t, "PRE_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PRE_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FLUEGELVSTDIAGRAMM")
             {
-                sWhereArg = dk(t, "FVD_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FVD_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSZULPROF")
             {
-                sWhereArg = dk(t, "Y12_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y12_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSDICHTRAHMEN")
             {
-                sWhereArg = dk(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSDICHTGLAS")
             {
-                sWhereArg = dk(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SPROSSENVARZULPROF")
             {
-                sWhereArg = dk(t, "Y13_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y13_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGALLG")
             {
-                sWhereArg = dk(t, "VOR_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VOR_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGANSCHL")
             {
-                sWhereArg = dk(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGVST")
             {
-                sWhereArg = dk(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGBOGEN")
             {
-                sWhereArg = dk(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGSONST")
             {
-                sWhereArg = dk(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VORBELEGAUSFUEHRUNG")
             {
-                sWhereArg = dk(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERZULAUSF")
             {
-                sWhereArg = dk(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERZULPROF")
             {
-                sWhereArg = dk(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERVERWEISTABNEW")
             {
-                sWhereArg = dk(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDZULAESSIGEPROF")
             {
-                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDZULKOPP")
             {
-                sWhereArg = dk(t, "S05_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S05_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDZULROLLADENSYSTEME")
             {
-                sWhereArg = dk(t, "s23_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "s23_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDZULFLUEGELSYS")
             {
-                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZULAESSIGEPROF")
             {
-                sWhereArg = dk(t, "S21_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S21_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZULSYSTEME")
             {
-                sWhereArg = dk(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZULSPROSSENVAR")
             {
-                sWhereArg = dk(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZULVGLASVAR")
             {
-                sWhereArg = dk(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERIENALLG")
             {
-                sWhereArg = dk(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLD")
             {
-                sWhereArg = dk(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLG")
             {
-                sWhereArg = dk(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENVARALLG")
             {
-                sWhereArg = dk(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSTEMEALLG")
             {
-                sWhereArg = dk(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFMASSE")
             {
-                sWhereArg = dk(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFAUSFDICHTVAR")
             {
-                sWhereArg = dk(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZULBESCHLAG")
             {
-                sWhereArg = dk(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_VGLASTAB")
             {
-                sWhereArg = dk(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZBLDFALZDICHT")
             {
-                sWhereArg = dk(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZFLGFALZDICHT")
             {
-                sWhereArg = dk(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_FALZKZGLASFALZ")
             {
-                sWhereArg = dk(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSKOPPTAB")
             {
-                sWhereArg = dk(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSKOPPZUSATZPROF")
             {
-                sWhereArg = dk(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP1")
             {
-                sWhereArg = dk(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP2")
             {
-                sWhereArg = dk(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP3")
             {
-                sWhereArg = dk(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP4")
             {
-                sWhereArg = dk(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP5")
             {
-                sWhereArg = dk(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SYSSPROSSENTYP6")
             {
-                sWhereArg = dk(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDRAHMENAUFBAU")
             {
-                sWhereArg = dk(t, "S06_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S06_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDKAEMPFER")
             {
-                sWhereArg = dk(t, "S07_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S07_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERBLDZUSPROF")
             {
-                sWhereArg = dk(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGRAHMENAUFBAU")
             {
-                sWhereArg = dk(t, "S13_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S13_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGZUSPROF")
             {
-                sWhereArg = dk(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERVBFLGPROFDATEN")
             {
-                sWhereArg = dk(t, "S17_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S17_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_SERFLGSTULP")
             {
-                sWhereArg = dk(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFFORMELVST")
             {
-                sWhereArg = dk(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_PROFFORMELRASTER")
             {
-                sWhereArg = dk(t, "PR6_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR6_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "KST_UFPROFILKOMBINATION")
             {
-                sWhereArg = dk(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
             }
         }
 
@@ -720,323 +720,323 @@ internal partial class Module1
         {
             if (psTableName == "ALU_BESCHICHTER")
             {
-                sWhereArg = di(t, "BS_ID", psBeschichterIDs);
+                sWhereArg = BuildBeschichterWhere(t, "BS_ID", psBeschichterIDs);
             }
             else if (psTableName == "ALU_BESCHICHTERAUSFPAL")
             {
-                sWhereArg = di(t, "BAUS_BESCHICHTER", psBeschichterIDs);
+                sWhereArg = BuildBeschichterWhere(t, "BAUS_BESCHICHTER", psBeschichterIDs);
             }
             else if (psTableName == "ALU_BESCHICHTERPREISGRUPPE")
             {
-                sWhereArg = di(t, "BPRG_IDBESCHICHTER", psBeschichterIDs);
+                sWhereArg = BuildBeschichterWhere(t, "BPRG_IDBESCHICHTER", psBeschichterIDs);
             }
             else if (psTableName == "ALU_BESCHICHTERRABATTGRUPPE")
             {
-                sWhereArg = di(t, "BRAB_IDBESCHICHTER", psBeschichterIDs);
+                sWhereArg = BuildBeschichterWhere(t, "BRAB_IDBESCHICHTER", psBeschichterIDs);
             }
             else if (psTableName == "ALU_AUSFGRUPPEN")
             {
-                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_AUSFPALTECH")
             {
-                sWhereArg = dj(t, "PALTECH_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PALTECH_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_AUSFUEHRUNGTAB")
             {
-                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AUF_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_BEDINGUNGSATTRIBUT")
             {
-                sWhereArg = dk(t, "BED_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "BED_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_BEARBEITUNGSMAKRO")
             {
-                sWhereArg = dk(t, "PBM_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PBM_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_BEARBEITUNGSSYSTEM")
             {
-                sWhereArg = dk(t, "PBS_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PBS_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_BESTELLNUMMER")
             {
-                sWhereArg = dj(t, "BNR_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "BNR_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_ECKVB_GLASLEI_DICHT")
             {
-                sWhereArg = dk(t, "TE2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TE2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZALLG")
             {
-                sWhereArg = dk(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZBLDFALZDICHT")
             {
-                sWhereArg = dk(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZBLDFALZMASS")
             {
-                sWhereArg = dk(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK1_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZFLGFALZDICHT")
             {
-                sWhereArg = dk(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZFLGFALZMASS")
             {
-                sWhereArg = dk(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FK3_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZGLASFALZ")
             {
-                sWhereArg = dk(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKG_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_FALZKZSONSTIGES")
             {
-                sWhereArg = dk(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "FKS_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_HERSTELLER")
             {
-                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "HST_ID", psHerstellerIDs);
             }
             else if (psTableName == "ALU_KOMPONENTENPREISGRUPPE")
             {
-                sWhereArg = dj(t, "KPG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "KPG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_LIEFERVARIANTEN")
             {
-                sWhereArg = dk(t, "LIV_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "LIV_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PREISGRUPPEN")
             {
-                sWhereArg = dj(t, "PRG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PRG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_PROFAUSFUEHRUNG")
             {
-                sWhereArg = dk(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR9_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFAUSFUEHRUNGGRUPPENTAB")
             {
-                sWhereArg = dk(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFFORMELDICHT")
             {
-                sWhereArg = dk(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR5_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFFORMELGLAS")
             {
-                sWhereArg = dk(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFFORMELHP")
             {
-                sWhereArg = dk(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFILEALLG")
             {
-                sWhereArg = dk(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFILGEWICHTSKLASSE")
             {
-                sWhereArg = dk(t, "PGK_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PGK_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFILGRUPPEN")
             {
-                sWhereArg = dj(t, "PG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ALU_PROFMASSE")
             {
-                sWhereArg = dk(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFPREISGRUPPEN")
             {
-                sWhereArg = dk(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PR11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFZEITEN")
             {
-                sWhereArg = dk(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PRT_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFZULVW")
             {
-                sWhereArg = dk(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "P02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFZUSATZPROF")
             {
-                sWhereArg = dk(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PRZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_RABATTGRUPPEN")
             {
-                sWhereArg = dk(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "RA_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERBLD")
             {
-                sWhereArg = dk(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S04_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERBLDZULFLUEGELSYS")
             {
-                sWhereArg = dk(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S20_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERBLDZULROLLADENSYSTEME")
             {
-                sWhereArg = dk(t, "S23_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S23_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERBLDZUSPROF")
             {
-                sWhereArg = dk(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S08_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLG")
             {
-                sWhereArg = dk(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S09_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGSTULP")
             {
-                sWhereArg = dk(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S14_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGZULBESCHLAG")
             {
-                sWhereArg = dk(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S12_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGZULSPROSSENVAR")
             {
-                sWhereArg = dk(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGZULSYSTEME")
             {
-                sWhereArg = dk(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGZULVGLASVAR")
             {
-                sWhereArg = dk(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S22_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERFLGZUSPROF")
             {
-                sWhereArg = dk(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S16_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERIENALLG")
             {
-                sWhereArg = dk(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S00_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERVERWEISTAB")
             {
-                sWhereArg = dk(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERZULAUSF")
             {
-                sWhereArg = dk(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S01_PROFILGRUPPEID", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SERZULPROF")
             {
-                sWhereArg = dk(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "S02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_STANGENLAENGE")
             {
-                sWhereArg = dk(t, "STL_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "STL_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSDICHTGLAS")
             {
-                sWhereArg = dk(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSDICHTRAHMEN")
             {
-                sWhereArg = dk(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSKOPPTAB")
             {
-                sWhereArg = dk(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y04_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSKOPPZUSATZPROF")
             {
-                sWhereArg = dk(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y14_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP1")
             {
-                sWhereArg = dk(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y06_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP2")
             {
-                sWhereArg = dk(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y07_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP3")
             {
-                sWhereArg = dk(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y08_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP4")
             {
-                sWhereArg = dk(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y09_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP5")
             {
-                sWhereArg = dk(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y10_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENTYP6")
             {
-                sWhereArg = dk(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y11_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSSPROSSENVARALLG")
             {
-                sWhereArg = dk(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y05_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_SYSTEMEALLG")
             {
-                sWhereArg = dk(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "Y00_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_TEXTEDICHTRAHMENFLG")
             {
-                sWhereArg = dk(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TDT_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_TEXTEECKVB")
             {
-                sWhereArg = dk(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "TEV_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VERBINDERKENNZEICHEN")
             {
-                sWhereArg = dk(t, "VKZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VKZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VGLASTAB")
             {
-                sWhereArg = dk(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G03_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VGLASTABALLG")
             {
-                sWhereArg = dk(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G02_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VGLASVARALLG")
             {
-                sWhereArg = dk(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "G01_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VORBELEGANSCHL")
             {
-                sWhereArg = dk(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO1_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VORBELEGAUSFUEHRUNG")
             {
-                sWhereArg = dk(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO5_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VORBELEGBOGEN")
             {
-                sWhereArg = dk(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO3_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VORBELEGSONST")
             {
-                sWhereArg = dk(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO4_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VORBELEGSTATIK")
             {
-                sWhereArg = dk(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VO2_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_UFPROFILKOMBINATION")
             {
-                sWhereArg = dk(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "UFP_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_UF_BT_B_DIAGRAMM")
             {
-                sWhereArg = dk(t, "BTB_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "BTB_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_VERBINDERSETS")
             {
-                sWhereArg = dk(t, "VBS_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "VBS_PROFILGRUPPE", psProfilgruppenIDs);
             }
             else if (psTableName == "ALU_PROFILDAEMMZONEN")
             {
-                sWhereArg = dk(t, "PDZ_PROFILGRUPPE", psProfilgruppenIDs);
+                sWhereArg = BuildProfilgruppenWhere(t, "PDZ_PROFILGRUPPE", psProfilgruppenIDs);
             }
         }
 
@@ -1044,47 +1044,47 @@ internal partial class Module1
         {
             if (psTableName == "ROLL_AUSFGRUPPE")
             {
-                sWhereArg = dj(t, "AG_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AG_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_AUSFPALETTE")
             {
-                sWhereArg = dj(t, "PAL_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "PAL_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_AUSFTABELLE")
             {
-                sWhereArg = dj(t, "AUF_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "AUF_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_BEDIENSYSTEM")
             {
-                sWhereArg = dj(t, "S01_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "S01_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_HERSTELLER")
             {
-                sWhereArg = dj(t, "HST_ID", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "HST_ID", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_KASTENSYSTEM")
             {
-                sWhereArg = dj(t, "S03_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "S03_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_PANZERSYSTEM")
             {
-                sWhereArg = dj(t, "S02_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "S02_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_PROFILEALLG")
             {
-                sWhereArg = dj(t, "P01_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "P01_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_PROFILEAUSFUEHRUNG")
             {
-                sWhereArg = dj(t, "P02_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "P02_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_RABATTGRUPPEN")
             {
-                sWhereArg = dj(t, "RA_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "RA_HERSTELLER", psHerstellerIDs);
             }
             else if (psTableName == "ROLL_ROLLLADENSYSTEM")
             {
-                sWhereArg = dj(t, "S04_HERSTELLER", psHerstellerIDs);
+                sWhereArg = BuildHerstellerWhere(t, "S04_HERSTELLER", psHerstellerIDs);
             }
         }
 
@@ -1118,7 +1118,7 @@ internal partial class Module1
         }
         else if (psTableName == "KST_PROFAUSFDICHTVAR")
         {
-            sWhereArg = dk(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
+            sWhereArg = BuildProfilgruppenWhere(t, "PR12_PROFILGRUPPE", psProfilgruppenIDs);
             if (!string.IsNullOrEmpty(psIntervallID))
             {
                 sWhereArg += " AND PR12_ID > @IntervallID";
@@ -1128,7 +1128,7 @@ internal partial class Module1
         }
         else if (psTableName == "KST_PROFAUSFUEHRUNGTAB")
         {
-            sWhereArg = dk(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
+            sWhereArg = BuildProfilgruppenWhere(t, "PR7_PROFILGRUPPE", psProfilgruppenIDs);
             if (!string.IsNullOrEmpty(psIntervallID))
             {
                 sWhereArg += " AND PR7_ID > @IntervallID";
@@ -1213,7 +1213,7 @@ internal partial class Module1
 
         if (psTableName == "KST_TRANSTEXTE" || psTableName == "ALU_TRANSTEXTE")
         {
-            sWhereArg = dj(t, "TRA_SECTION", psHerstellerKbz);
+            sWhereArg = BuildHerstellerWhere(t, "TRA_SECTION", psHerstellerKbz);
         }
 
         readCommand.CommandText += sWhereArg;
@@ -1235,7 +1235,7 @@ internal partial class Module1
 
         if (psTableName == "KST_DIFFENTRY" || psTableName == "ALU_DIFFENTRY")
         {
-            sWhereArg = dj(t, "DIF_KEYPATH0", psHerstellerKbz);
+            sWhereArg = BuildHerstellerWhere(t, "DIF_KEYPATH0", psHerstellerKbz);
             sWhereArg += " OR DIF_CLASSNR = 202";
         }
 
@@ -1258,7 +1258,7 @@ internal partial class Module1
 
         if (psTableName == "KST_MATERIALPREISE" && !fo((K_List*)psCustomerIDs))
         {
-            sWhereArg = dj(t, "MAT_HERSTELLER", psCustomerIDs);
+            sWhereArg = BuildHerstellerWhere(t, "MAT_HERSTELLER", psCustomerIDs);
         }
 
         readCommand.CommandText += sWhereArg;
@@ -1300,7 +1300,7 @@ internal partial class Module1
                 if (idx > -1)
                 {
                     tableName = tableName.Remove(idx);
-                    dm(t, tableName, fileInfo.FullName, c_conn);
+                    ImportBtrFile(t, tableName, fileInfo.FullName, c_conn);
                 }
             }
         }
@@ -1373,7 +1373,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return (dv() && !InitializedPerProcess) || (dw() && !InitializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+        return (IsDefaultDomain() && !InitializedPerProcess) || (HasNativeCode() && !InitializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1386,7 +1386,7 @@ internal partial class Module1
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* t)
     {
         SetErrorMessage((ac*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        dz();
+        InitializeDefaultDomain();
     }
 
     [DebuggerStepThrough]
@@ -1429,7 +1429,7 @@ internal partial class Module1
             UninitializeAppDomain();
             if (state)
             {
-                ej();
+                UninitializeDefaultDomainIfNeeded();
             }
         }
     }
@@ -1445,7 +1445,7 @@ internal partial class Module1
             UninitializeAppDomain();
             if (state)
             {
-                ej();
+                UninitializeDefaultDomainIfNeeded();
             }
         }
         catch (Exception e)
@@ -1492,7 +1492,7 @@ internal partial class Module1
                 flag = true;
             }
 
-            eg(t);
+            InitializeAppDomain(t);
         }
         catch (Exception e)
         {
@@ -1566,7 +1566,7 @@ internal partial class Module1
     internal static unsafe void SetLockObject(object value)
     {
         LockHandle = 0;
-        ew(value);
+        AllocLockHandle(value);
     }
 
     [SecurityCritical]
@@ -1574,7 +1574,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        if (ex() == null)
+        if (GetLockObject() == null)
         {
             return false;
         }
@@ -1600,7 +1600,7 @@ internal partial class Module1
         LockRefCount = LockRefCount - 1;
         if (LockRefCount == 0)
         {
-            ey();
+            FreeLockHandle();
         }
     }
 

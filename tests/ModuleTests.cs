@@ -35,7 +35,7 @@ public unsafe class ModuleTests
         Assert.Equal(1, Module1.Initialized);
         Assert.True(Module1.InitializedPerProcess);
         Assert.True(Module1.NeedsUninitialization());
-        Assert.NotNull(Module1.ex());
+        Assert.NotNull(Module1.GetLockObject());
         Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
         Register(ref Module1.__onexitend_app_domain, &First);
@@ -46,7 +46,7 @@ public unsafe class ModuleTests
 
         Assert.Equal(new[] { "second", "first", "process" }, calls);
         Assert.False(Module1.InitializedPerProcess);
-        Assert.Null(Module1.ex());
+        Assert.Null(Module1.GetLockObject());
         Assert.Equal(0, Module1.LockRefCount);
         Assert.Equal(0u, Module1.__exit_list_size);
 
