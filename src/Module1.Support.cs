@@ -68,10 +68,10 @@ internal partial class Module1
     internal static unsafe string BuildHerstellerWhere(K_SqlBulkImExportCtrl* t, string psColumn, K_String_List* psIDs)
     {
         var ids = new List<string>();
-        v it;
-        for (fl(&it, (w*)psIDs); fi(&it); fj(&it))
+        K_String_ListIterator it;
+        for (IteratorStart(&it, (K_String_ListBase*)psIDs); IteratorHasItem(&it); IteratorNext(&it))
         {
-            ids.Add("'" + ToNetString(fh(&it)).Replace("'", "''") + "'");
+            ids.Add("'" + ToNetString(IteratorItem(&it)).Replace("'", "''") + "'");
         }
         return " WHERE " + psColumn + " IN (" + string.Join(", ", ids) + ")";
     }

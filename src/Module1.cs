@@ -37,9 +37,9 @@ internal partial class Module1
     public static extern unsafe void* EncodePointer(void* _Ptr);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void* @new(uint p0)
+    internal static unsafe void* @new(uint size)
     {
-        return NativeMemory.Alloc(p0);
+        return NativeMemory.Alloc(size);
     }
 
     [DllImport("vcruntime140.dll")]
@@ -47,41 +47,41 @@ internal partial class Module1
     internal static extern unsafe void fg(void* p0, uint p1);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void delete(void* p0, uint p1)
+    internal static unsafe void delete(void* pointer, uint size)
     {
-        NativeMemory.Free(p0);
+        NativeMemory.Free(pointer);
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe K_LStringW* fh(v* p0)
+    internal static unsafe K_LStringW* IteratorItem(K_String_ListIterator* t)
     {
-        return p0->l->l.a + p0->i;
+        return t->list->list.items + t->index;
     }
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool fi(v* p0)
+    internal static unsafe bool IteratorHasItem(K_String_ListIterator* t)
     {
-        return p0->i < p0->l->l.n;
+        return t->index < t->list->list.count;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe v* fj(v* p0)
+    internal static unsafe K_String_ListIterator* IteratorNext(K_String_ListIterator* t)
     {
-        p0->i++;
-        return p0;
+        t->index++;
+        return t;
     }
 
     [DllImport("KFramework.dll")]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe v* fk(v* p0);
+    internal static extern unsafe K_String_ListIterator* fk(K_String_ListIterator* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe v* fl(v* p0, w* p1)
+    internal static unsafe K_String_ListIterator* IteratorStart(K_String_ListIterator* t, K_String_ListBase* list)
     {
-        p0->l = p1;
-        p0->i = 0;
-        return p0;
+        t->list = list;
+        t->index = 0;
+        return t;
     }
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
@@ -98,22 +98,22 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool fo(K_List* p0)
+    internal static unsafe bool IsEmpty(K_List* t)
     {
-        return p0->n == 0;
+        return t->count == 0;
     }
 
     [DllImport("KFramework.dll")]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe q* fp(q* p0, char* p1, q* p2);
+    internal static extern unsafe K_LStringBase* fp(K_LStringBase* p0, char* p1, K_LStringBase* p2);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe q* fq(q* p0, q* p1, char* p2);
+    internal static extern unsafe K_LStringBase* fq(K_LStringBase* p0, K_LStringBase* p1, char* p2);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe K_LStringW* fr(K_LStringW* p0, q* p1);
+    internal static extern unsafe K_LStringW* fr(K_LStringW* p0, K_LStringBase* p1);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -129,11 +129,11 @@ internal partial class Module1
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe char* fs(q* p0);
+    internal static extern unsafe char* fs(K_LStringBase* p0);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ft(q* p0, char* p1, char* p2);
+    internal static extern unsafe int ft(K_LStringBase* p0, char* p1, char* p2);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -181,16 +181,16 @@ internal partial class Module1
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void fx(q* p0);
+    internal static extern unsafe void fx(K_LStringBase* p0);
 
     [DllImport("KFramework.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe K_LStringW* fr(K_LStringW* p0, K_LStringW* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe char* fy(q* p0)
+    internal static unsafe char* GetBuffer(K_LStringBase* t)
     {
-        return p0->s;
+        return t->buffer;
     }
 
     [DllImport("vcruntime140.dll")]
@@ -1256,7 +1256,7 @@ internal partial class Module1
         string sWhereArg = null;
         psTableName = psTableName.ToUpper();
 
-        if (psTableName == "KST_MATERIALPREISE" && !fo((K_List*)psCustomerIDs))
+        if (psTableName == "KST_MATERIALPREISE" && !IsEmpty((K_List*)psCustomerIDs))
         {
             sWhereArg = BuildHerstellerWhere(t, "MAT_HERSTELLER", psCustomerIDs);
         }
@@ -1311,7 +1311,7 @@ internal partial class Module1
 
     internal static unsafe string ToNetString(K_LStringW* psString)
     {
-        return new string(fy((q*)psString));
+        return new string(GetBuffer((K_LStringBase*)psString));
     }
 
     // ==================== Module load / initialization ====================

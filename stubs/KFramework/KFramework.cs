@@ -4,39 +4,39 @@
 using System.Runtime.InteropServices;
 
 // a K_LStringW's base: its UTF-16 buffer, ended by a NUL
-public unsafe struct q
+public unsafe struct K_LStringBase
 {
-    public char* s;
+    public char* buffer;
 }
 
 public struct K_LStringW
 {
-    public q b;
+    public K_LStringBase value;
 }
 
-// n items in a row at a
+// count items in a row, from items
 public unsafe struct K_List
 {
-    public int n;
-    public K_LStringW* a;
+    public int count;
+    public K_LStringW* items;
 }
 
 public struct K_String_List
 {
-    public K_List l;
+    public K_List list;
 }
 
 // a K_String_List as its iterator walks it
-public struct w
+public struct K_String_ListBase
 {
-    public K_List l;
+    public K_List list;
 }
 
-// an iterator: the list and the index of its item
-public unsafe struct v
+// the list and the index of its item
+public unsafe struct K_String_ListIterator
 {
-    public w* l;
-    public int i;
+    public K_String_ListBase* list;
+    public int index;
 }
 
 public struct K_Settings { }
@@ -52,18 +52,18 @@ public static unsafe class K_Host
     public static K_LStringW* MakeLStringW(string t)
     {
         K_LStringW* s = (K_LStringW*)NativeMemory.AllocZeroed((nuint)sizeof(K_LStringW));
-        s->b.s = (char*)Marshal.StringToHGlobalUni(t);
+        s->value.buffer = (char*)Marshal.StringToHGlobalUni(t);
         return s;
     }
 
     public static K_String_List* MakeStringList(params string[] t)
     {
         K_String_List* l = (K_String_List*)NativeMemory.AllocZeroed((nuint)sizeof(K_String_List));
-        l->l.n = t.Length;
-        l->l.a = (K_LStringW*)NativeMemory.AllocZeroed((nuint)(t.Length * sizeof(K_LStringW)));
+        l->list.count = t.Length;
+        l->list.items = (K_LStringW*)NativeMemory.AllocZeroed((nuint)(t.Length * sizeof(K_LStringW)));
         for (int i = 0; i < t.Length; i++)
         {
-            l->l.a[i].b.s = (char*)Marshal.StringToHGlobalUni(t[i]);
+            l->list.items[i].value.buffer = (char*)Marshal.StringToHGlobalUni(t[i]);
         }
         return l;
     }
