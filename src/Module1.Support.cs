@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
 // Module1's state and helpers: the controller's constructor, the WHERE clauses of the selects, the
 // import of one Btr file, and the module's start and exit

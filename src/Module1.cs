@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -1385,7 +1385,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* t)
     {
-        SetErrorMessage((ac*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((gcroot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
 
@@ -1393,7 +1393,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void InitializeUninitializer(LanguageSupport* t)
     {
-        SetErrorMessage((ac*)t, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((gcroot*)t, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -1461,14 +1461,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* t)
     {
-        AllocHandle((ac*)t);
+        AllocHandle((gcroot*)t);
         return t;
     }
 
     [SecurityCritical]
     internal static unsafe void DestructLanguageSupport(LanguageSupport* t)
     {
-        FreeHandle((ac*)t);
+        FreeHandle((gcroot*)t);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1481,7 +1481,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetErrorMessage((ac*)t, "The C++ module failed to load.\n");
+            SetErrorMessage((gcroot*)t, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1500,7 +1500,7 @@ internal partial class Module1
             {
                 Cleanup(t, e);
             }
-            ThrowModuleLoadException(GetErrorMessage((ac*)t), e);
+            ThrowModuleLoadException(GetErrorMessage((gcroot*)t), e);
         }
         catch
         {
@@ -1508,12 +1508,12 @@ internal partial class Module1
             {
                 Cleanup(t, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((ac*)t), null);
+            ThrowModuleLoadException(GetErrorMessage((gcroot*)t), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal static unsafe string GetErrorMessage(ac* t)
+    internal static unsafe string GetErrorMessage(gcroot* t)
     {
         nint item = new IntPtr(*(nint*)t);
         GCHandle handle = (GCHandle)(IntPtr)item;
@@ -1522,7 +1522,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe ac* SetErrorMessage(ac* _this, string t)
+    internal static unsafe gcroot* SetErrorMessage(gcroot* _this, string t)
     {
         nint item = new IntPtr(*(nint*)_this);
         GCHandle handle = (GCHandle)(IntPtr)item;
@@ -1532,7 +1532,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void FreeHandle(ac* t)
+    internal static unsafe void FreeHandle(gcroot* t)
     {
         nint item = new IntPtr(*(nint*)t);
         GCHandle handle = (GCHandle)(IntPtr)item;
@@ -1542,7 +1542,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static unsafe ac* AllocHandle(ac* t)
+    internal static unsafe gcroot* AllocHandle(gcroot* t)
     {
         IntPtr item = (IntPtr)GCHandle.Alloc(null);
         *((nint*)t) = item;

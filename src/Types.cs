@@ -11,7 +11,7 @@ internal struct ISqlBulkImExport
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct K_SqlBulkImExportCtrl
 {
-    public ISqlBulkImExport i;
+    public ISqlBulkImExport sqlBulkImExport;
 }
 
 // a native GUID: 16 bytes
@@ -23,17 +23,17 @@ internal unsafe struct _GUID
     public fixed byte Data4[8];
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     // holds the GCHandle of the load's error message
-    internal struct ac
+    internal struct gcroot
     {
-        public nint h;
+        public nint handle;
     }
 
     internal struct LanguageSupport
     {
-        public ac a;
+        public gcroot errorMessage;
     }
 
     internal class ModuleLoadException : Exception
