@@ -224,7 +224,7 @@ internal partial class Module1
 
     // ==================== Methods ====================
 
-    internal static unsafe ISqlBulkImExport* AssignSqlBulkImExport(ISqlBulkImExport* t, ISqlBulkImExport* A_0)
+    internal static unsafe ISqlBulkImExport* AssignSqlBulkImExport(ISqlBulkImExport* t, ISqlBulkImExport* other)
     {
         return t;
     }
@@ -236,7 +236,7 @@ internal partial class Module1
             // allocate K_SqlBulkImExportCtrl
             K_SqlBulkImExportCtrl* t = (K_SqlBulkImExportCtrl*)@new(4u);
             K_SqlBulkImExportCtrl* result;
-            bool flag = false;
+            bool constructed = false;
 
             try
             {
@@ -248,13 +248,13 @@ internal partial class Module1
                 {
                     result = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
-                    delete((void*)t, 4u);
+                    delete(t, 4u);
                 }
             }
 
@@ -1343,29 +1343,28 @@ internal partial class Module1
     internal static unsafe Guid FromGUID(_GUID* guid)
     {
         return new Guid(
-            (uint)(*(int*)guid),
-            (ushort)(*(ushort*)((byte*)guid + 4)),
-            (ushort)(*(ushort*)((byte*)guid + 6)),
-            (*(byte*)((byte*)guid + 8)),
-            (*(byte*)((byte*)guid + 9)),
-            (*(byte*)((byte*)guid + 10)),
-            (*(byte*)((byte*)guid + 11)),
-            (*(byte*)((byte*)guid + 12)),
-            (*(byte*)((byte*)guid + 13)),
-            (*(byte*)((byte*)guid + 14)),
-            (*(byte*)((byte*)guid + 15)));
+            guid->Data1,
+            guid->Data2,
+            guid->Data3,
+            guid->Data4[0],
+            guid->Data4[1],
+            guid->Data4[2],
+            guid->Data4[3],
+            guid->Data4[4],
+            guid->Data4[5],
+            guid->Data4[6],
+            guid->Data4[7]);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        return __scrt_native_dllmain_reason > 1 ? true : false;
+        return __scrt_native_dllmain_reason > 1;
     }
 
     [SecuritySafeCritical]
     internal static unsafe int DefaultDomainCallback(void* cookie)
     {
-        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -1421,13 +1420,13 @@ internal partial class Module1
     [PrePrepareMethod]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object source, EventArgs arguments)
     {
         if (Initialized != 0 && Interlocked.Exchange(ref Uninitialized, 1) == 0)
         {
-            bool state = Interlocked.Decrement(ref DomainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
             UninitializeAppDomain();
-            if (state)
+            if (lastDomain)
             {
                 UninitializeDefaultDomainIfNeeded();
             }
@@ -1441,9 +1440,9 @@ internal partial class Module1
     {
         try
         {
-            bool state = Interlocked.Decrement(ref DomainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
             UninitializeAppDomain();
-            if (state)
+            if (lastDomain)
             {
                 UninitializeDefaultDomainIfNeeded();
             }
@@ -1476,7 +1475,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void Initialize(LanguageSupport* t)
     {
-        bool flag = false;
+        bool counted = false;
 
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -1489,14 +1488,14 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref DomainCount);
-                flag = true;
+                counted = true;
             }
 
             InitializeAppDomain(t);
         }
         catch (Exception e)
         {
-            if (flag)
+            if (counted)
             {
                 Cleanup(t, e);
             }
@@ -1504,7 +1503,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (counted)
             {
                 Cleanup(t, null);
             }
@@ -1515,37 +1514,33 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe string GetErrorMessage(gcroot* t)
     {
-        nint item = new IntPtr(*(nint*)t);
-        GCHandle handle = (GCHandle)(IntPtr)item;
+        GCHandle handle = GCHandle.FromIntPtr(t->handle);
         return (string)handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe gcroot* SetErrorMessage(gcroot* _this, string t)
+    internal static unsafe gcroot* SetErrorMessage(gcroot* t, string message)
     {
-        nint item = new IntPtr(*(nint*)_this);
-        GCHandle handle = (GCHandle)(IntPtr)item;
-        handle.Target = t;
-        return _this;
+        GCHandle handle = GCHandle.FromIntPtr(t->handle);
+        handle.Target = message;
+        return t;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static unsafe void FreeHandle(gcroot* t)
     {
-        nint item = new IntPtr(*(nint*)t);
-        GCHandle handle = (GCHandle)(IntPtr)item;
+        GCHandle handle = GCHandle.FromIntPtr(t->handle);
         handle.Free();
-        *((nint*)t) = 0;
+        t->handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
     internal static unsafe gcroot* AllocHandle(gcroot* t)
     {
-        IntPtr item = (IntPtr)GCHandle.Alloc(null);
-        *((nint*)t) = item;
+        t->handle = GCHandle.ToIntPtr(GCHandle.Alloc(null));
         return t;
     }
 
@@ -1553,10 +1548,9 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe ValueType GetLockHandle()
     {
-        if (LockHandle != null)
+        if (LockHandle != 0)
         {
-            nint item = new IntPtr(LockHandle);
-            return (ValueType)GCHandle.FromIntPtr(item);
+            return GCHandle.FromIntPtr(LockHandle);
         }
         return null;
     }
@@ -1624,12 +1618,10 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (AddLockRefAndCheck() == flag)
+        if (AddLockRefAndCheck())
         {
-            IntPtr item = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(item.ToPointer());
+            __onexitbegin_m = (delegate*<void>*)EncodePointer((void*)Marshal.AllocHGlobal(128));
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32u;
             result = 1;
@@ -1641,11 +1633,9 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (AddLockRefAndCheck() == flag)
+        if (AddLockRefAndCheck())
         {
-            IntPtr item = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(item.ToPointer());
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer((void*)Marshal.AllocHGlobal(128));
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
@@ -1663,7 +1653,6 @@ internal partial class Module1
     internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
     {
         RuntimeMethodHandle runtimeMethodHandle = GetThisModuleHandle().ResolveMethodHandle((int)methodToken);
-        nint item = runtimeMethodHandle.GetFunctionPointer();
-        return (delegate*<void*>)item.ToPointer();
+        return (delegate*<void*>)runtimeMethodHandle.GetFunctionPointer();
     }
 }
