@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Xunit;
 
-// jobs 1 and 7: the controller, and the module's load and unload
+// the controller, and the module's load and unload
 public unsafe class ModuleTests
 {
     private static readonly List<string> calls = new List<string>();

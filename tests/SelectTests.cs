@@ -1,7 +1,7 @@
 using System.Data.SqlClient;
 using Xunit;
 
-// jobs 3, 4 and 5: the export selects, with id lists made as the host makes them
+// the export selects, with id lists made as the host makes them
 public unsafe class SelectTests
 {
     private const string Command = "SELECT * FROM [";

@@ -8,7 +8,8 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-// jobs 2 and 6, against the SQL Server stand-in on a free port, its data in a SQLite file of the test's own
+// listing tables and importing Btr files, against the SQL Server stand-in on a free port, its data in
+// a SQLite file of the test's own
 public unsafe class SqlServerTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
